@@ -322,8 +322,8 @@ namespace NationalInstruments.Config.MAX
             _sysapiReadInProgress = false;
 
             bool? previousSysApiReadSucceeded = _sysapiReadSucceeded;
-            // An access-denied result still counts as success, as do all non-negative codes.
-            _sysapiReadSucceeded = (result >= 0) || (result == mxSysErrorCode.mxErrorSecurityAccessDenied);
+            // Only an access-denied result counts as a failed read; other errors do not deny it.
+            _sysapiReadSucceeded = (result >= 0) || (result != mxSysErrorCode.mxErrorSecurityAccessDenied);
 
             // Reports the change using the same list as both old and new, so subscribers
             // re-evaluate HasPermission.
