@@ -884,7 +884,7 @@ namespace NationalInstruments.Config.MAX
                     foreach (Uri uri in _owner._altTargetUris)
                     {
                         if (sb.Length > 0)
-                            sb.Append("\n");
+                            sb.Append(";");
 
                         sb.Append(uri.Host);
                     }

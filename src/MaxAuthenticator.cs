@@ -166,8 +166,8 @@ namespace NationalInstruments.Config.MAX
 
         internal void ChangeCredentials(string username, string password, string netscapeCookieString, string base64Salt, string base64Key)
         {
-            // Matching is case-insensitive for the password as well, so credentials differing only
-            // in case do not trigger a rebuild. Permissions are refreshed in either case.
+            // The password must match exactly; the username and cookie match regardless of case.
+            // Permissions are refreshed in either case.
             if (!CredentialsMatchCurrent(username, password, netscapeCookieString))
             {
                 // If there is already a CurrentAuthenticator then its credentials are stale and we don't want to use
@@ -183,7 +183,7 @@ namespace NationalInstruments.Config.MAX
         {
             return _currentNIAuthenticator != null &&
                 string.Equals(_currentNIAuthenticator.Username, username, StringComparison.InvariantCultureIgnoreCase) &&
-                string.Equals(_currentNIAuthenticator.Password, password, StringComparison.InvariantCultureIgnoreCase) &&
+                string.Equals(_currentNIAuthenticator.Password, password, StringComparison.Ordinal) &&
                 string.Equals(_currentCookieString, netscapeCookie, StringComparison.InvariantCultureIgnoreCase);
         }
 
@@ -524,8 +524,8 @@ namespace NationalInstruments.Config.MAX
             }
             catch (Exception e)
             {
-                // Reflection failures are turned into a WebException when the exception has a Code
-                // property. Otherwise the original exception is rethrown.
+                // A failed reflected call is turned into a WebException when the exception it threw
+                // has a Code property. Otherwise the reflection exception is rethrown.
                 ThrowWebExceptionIfOperationFailed(e);
                 throw;
             }
@@ -598,9 +598,10 @@ namespace NationalInstruments.Config.MAX
 
         private void ThrowWebExceptionIfOperationFailed(Exception e)
         {
-            // Looks for a Code property of type HttpStatusCode on the exception itself. A wrapping
-            // exception, such as one from a reflected call, only qualifies if it has its own Code
-            // property.
+            // Looks for a Code property of type HttpStatusCode on the exception that the reflected
+            // call threw, inside the TargetInvocationException that wraps it.
+            if (e is TargetInvocationException && e.InnerException != null)
+                e = e.InnerException;
             PropertyInfo info = e.GetType().GetProperty("Code", typeof(HttpStatusCode));
             if (info != null)
             {

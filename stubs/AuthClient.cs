@@ -92,6 +92,20 @@ namespace ni.auth.client
         {
         }
 
+        /// <summary>
+        /// Thrown when an operation fails, with the HTTP status of the failure.
+        /// </summary>
+        public class OperationFailedException : Exception
+        {
+            public OperationFailedException(HttpStatusCode code, string message)
+                : base(message)
+            {
+                Code = code;
+            }
+
+            public HttpStatusCode Code { get; private set; }
+        }
+
         private const int KeyIterations = 1000;
         private static readonly HttpClient _client = new HttpClient(new HttpClientHandler { UseCookies = false });
         private readonly object _sync = new object();
@@ -263,7 +277,7 @@ namespace ni.auth.client
             Task<byte[]> task = Task.Factory.StartNew(taskState =>
             {
                 if (Key == null)
-                    throw new InvalidOperationException("The session has no key.");
+                    throw new OperationFailedException(HttpStatusCode.Unauthorized, "The session has no key.");
                 EncryptKey = Rfc2898DeriveBytes.Pbkdf2(Key, Salt ?? new byte[0], KeyIterations, HashAlgorithmName.SHA256, 32);
                 return EncryptKey;
             }, state);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.Net;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Browser;
@@ -115,6 +116,8 @@ namespace Security.Tests
             }
 
             Assert.Equal(Page.Server.Uri, app.TargetHostUri);
+            Assert.Equal(new[] { "backup3", "backup4" }, app.AlternateTargetHostUris.Select(uri => uri.Host));
+            defaultScs.AlternateRedirectTargets = defaultScs.AlternateRedirectTargets;
             Assert.Equal(new[] { "backup3", "backup4" }, app.AlternateTargetHostUris.Select(uri => uri.Host));
             Assert.True(app.SysApiFramework.IsTargetConnected);
             Assert.False(app.SysApiFramework.IsWebServerRunning);
@@ -263,7 +266,8 @@ namespace Security.Tests
 #pragma warning restore CS0618
             MaxAuthenticator authenticator = Page.App.Authenticator;
 
-            Page.HandOver(host, Page.LogIn("guest", "guest"));
+            NIAuthenticator session = Page.LogIn("guest", "guest");
+            Page.HandOver(host, session);
 
             Assert.Equal(new[] { "NIAuthRecreating", "NIAuthRecreated" }, raised);
             Assert.True(authenticator.IsReadyForUse);
@@ -271,6 +275,10 @@ namespace Security.Tests
             Assert.Equal("guest", authenticator.Password);
             Assert.Equal(Page.Server.Uri, authenticator.HostUri);
             Assert.True(Page.WaitUntil(() => authenticator.HasPermission("ViewSystem")));
+
+            Page.DefaultScs.CreateNIAuthSession(session.SessionCookie + "; path=/", "guest", "Guest",
+                Convert.ToBase64String(session.Salt), Convert.ToBase64String(session.Key));
+            Assert.Equal("Guest", authenticator.Password);
         }
 
         [Fact]
@@ -442,6 +450,7 @@ namespace Security.Tests
             }, null);
 
             Assert.True(Page.WaitUntil(() => error != null));
+            Assert.IsType<WebException>(error);
         }
 
         [Fact]
