@@ -266,8 +266,7 @@ namespace Security.Tests
 #pragma warning restore CS0618
             MaxAuthenticator authenticator = Page.App.Authenticator;
 
-            NIAuthenticator session = Page.LogIn("guest", "guest");
-            Page.HandOver(host, session);
+            Page.HandOver(host, Page.LogIn("guest", "guest"));
 
             Assert.Equal(new[] { "NIAuthRecreating", "NIAuthRecreated" }, raised);
             Assert.True(authenticator.IsReadyForUse);
@@ -276,8 +275,8 @@ namespace Security.Tests
             Assert.Equal(Page.Server.Uri, authenticator.HostUri);
             Assert.True(Page.WaitUntil(() => authenticator.HasPermission("ViewSystem")));
 
-            Page.DefaultScs.CreateNIAuthSession(session.SessionCookie + "; path=/", "guest", "Guest",
-                Convert.ToBase64String(session.Salt), Convert.ToBase64String(session.Key));
+            Page.DefaultScs.CreateNIAuthSession((string)host.GetProperty("NIAuthSessionCookie"), "guest", "Guest",
+                (string)host.GetProperty("NIAuthSessionSalt"), (string)host.GetProperty("NIAuthSessionKey"));
             Assert.Equal("Guest", authenticator.Password);
         }
 
