@@ -293,7 +293,7 @@ namespace NationalInstruments.Config.MAX
             {
                 CurrentAuthenticator.UpdatePermissions();
 
-                // We still need to check whether we can read news.
+                // We still need to check whether we can read the system configuration.
                 SysApiTestConnection();
             }
             catch (NIAuthenticator.OperationInProgressException)
@@ -340,12 +340,12 @@ namespace NationalInstruments.Config.MAX
 
         protected void OnPermissionsChanged(List<Permission> oldPermissions, List<Permission> newPermissions)
         {
-            bool isReadNewsOn = ContainsPermission(newPermissions, SysApiReadPermissionString);
+            bool isSysApiReadOn = ContainsPermission(newPermissions, SysApiReadPermissionString);
             // When the permission list mentions the read permission, either now or before, the
             // list overrides the earlier test-read result.
-            if (isReadNewsOn || ContainsPermission(oldPermissions, SysApiReadPermissionString))
+            if (isSysApiReadOn || ContainsPermission(oldPermissions, SysApiReadPermissionString))
             {
-                _sysapiReadSucceeded = isReadNewsOn;
+                _sysapiReadSucceeded = isSysApiReadOn;
             }
 
             MaxPermissionsChangedEventHandler copyOfPermissionsChanged = PermissionsChanged;
@@ -368,12 +368,12 @@ namespace NationalInstruments.Config.MAX
 
         /// <summary>
         /// Compares the two lists as sets, using Contains in both directions. A change in order
-        /// alone does not raise the event, despite the flag name. The first notification always
-        /// raises it, with an empty old list.
+        /// alone does not raise the event. The first notification always raises it, with an
+        /// empty old list.
         /// </summary>
         private void Authenticator_PermissionsChanged(object sender, PermissionsChangedEventArgs args)
         {
-            bool permissionOrderOrSetChanged = false;
+            bool permissionSetChanged = false;
 
             List<Permission> newPermissions = new List<Permission>(args.Permissions);
 
@@ -383,18 +383,18 @@ namespace NationalInstruments.Config.MAX
                 {
                     if (!_permissions.Contains(p))
                     {
-                        permissionOrderOrSetChanged = true;
+                        permissionSetChanged = true;
                         break;
                     }
                 }
 
-                if (!permissionOrderOrSetChanged)
+                if (!permissionSetChanged)
                 {
                     foreach (Permission p in _permissions)
                     {
                         if (!newPermissions.Contains(p))
                         {
-                            permissionOrderOrSetChanged = true;
+                            permissionSetChanged = true;
                             break;
                         }
                     }
@@ -402,11 +402,11 @@ namespace NationalInstruments.Config.MAX
             }
             else
             {
-                permissionOrderOrSetChanged = true;
+                permissionSetChanged = true;
                 PermissionsAreKnown = true;
             }
 
-            if (permissionOrderOrSetChanged)
+            if (permissionSetChanged)
             {
                 List<Permission> previousPermissions = _permissions == null ? new List<Permission>() : _permissions;
                 _permissions = newPermissions;
