@@ -680,7 +680,7 @@ namespace NationalInstruments.Config.MAX
         }
 
         /// <summary>
-        /// Gets or sets the username used to create the presnt NIAuthenticator.
+        /// Gets or sets the session cookie used to create the present NIAuthenticator.
         /// </summary>
         private string LastSessionCookieString { get; set; }
 

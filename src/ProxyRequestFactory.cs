@@ -11,8 +11,8 @@ namespace NationalInstruments.Config.MAX
     {
 
         /// <summary>
-        /// These names are not referenced by the shown code. RequireEncryptionName is the
-        /// exception: it is the form field prepended to every proxied post body.
+        /// Only RequireEncryptionName is used in this file: it is the form field prepended to
+        /// every proxied post body.
         /// </summary>
         private const string RedirectTargetName = "RedirectTarget";
         private const string TargetMacAddressName = "TargetMacAddress";
