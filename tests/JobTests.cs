@@ -24,7 +24,7 @@ namespace Security.Tests
         private const string Denied = "<?xml version=\"1.0\"?><Experts status=\"-2\"/>";
 
         [Fact]
-        public void J01_PageAddressGivesTargetUrisMacAddressPortAndProxy()
+        public void PageAddressGivesTargetUrisMacAddressPortAndProxy()
         {
             ExternalHostApp app = Page.App;
             Uri target = Page.Server.Uri;
@@ -42,10 +42,10 @@ namespace Security.Tests
 
         /// <summary>
         /// Runs before any test gives the page a session: the shared authenticator is adopted only
-        /// while none exists, and its handlers stay attached for J09.
+        /// while none exists, and its handlers stay attached for the login and logout test.
         /// </summary>
         [Fact]
-        public void J08_NotHostedAdoptsSharedAuthenticator()
+        public void NotHostedAdoptsSharedAuthenticator()
         {
             MaxAuthenticator authenticator = Page.App.Authenticator;
 
@@ -56,7 +56,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void J02_HostAnsweringConnectSilverlightIsKeptAndItsSessionLoaded()
+        public void HostAnsweringConnectSilverlightIsKeptAndItsSessionLoaded()
         {
             TestHost host = new TestHost(true);
             host.HoldSession(Page.LogIn("guest", "guest"));
@@ -69,7 +69,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void J02_HostWithoutConnectSilverlightOrAnsweringFalseOrNoHostIsNotKept()
+        public void HostWithoutConnectSilverlightOrAnsweringFalseOrNoHostIsNotKept()
         {
             foreach (ScriptObject host in new[] { new ScriptObject(), new TestHost(false), null })
             {
@@ -81,7 +81,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void J03_HostChangesPageStateAndRaisesEvents()
+        public void HostChangesPageStateAndRaisesEvents()
         {
             Assert.True(Page.Connect(new TestHost(true)));
             ExternalHostApp app = Page.App;
@@ -126,7 +126,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void J03_ApplyAndRevertWithoutSubscriberCompleteWithSFalse()
+        public void ApplyAndRevertWithoutSubscriberCompleteWithSFalse()
         {
             TestHost host = new TestHost(true);
             Assert.True(Page.Connect(host));
@@ -139,7 +139,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void J03_SysWebServerKnownLoadsHostSessionOnlyOnChangeToTrue()
+        public void SysWebServerKnownLoadsHostSessionOnlyOnChangeToTrue()
         {
             TestHost host = new TestHost(true);
             Assert.True(Page.Connect(host));
@@ -153,7 +153,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void J04_PageTellsHostAndRaisesWarningAndRebootEvents()
+        public void PageTellsHostAndRaisesWarningAndRebootEvents()
         {
             TestHost host = new TestHost(true);
             Assert.True(Page.Connect(host));
@@ -186,7 +186,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void J04_HostLackingAMemberIsIgnored()
+        public void HostLackingAMemberIsIgnored()
         {
             ScriptObject host = new ScriptObject();
             host.SetProperty("ConnectSilverlight", new Func<bool>(() => true));
@@ -199,7 +199,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void J05_HostedMessageBoxGoesThroughHost()
+        public void HostedMessageBoxGoesThroughHost()
         {
             TestHost host = new TestHost(true);
             Assert.True(Page.Connect(host));
@@ -211,7 +211,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void J05_NotHostedUsesPageMessageBoxWithMappedButtons()
+        public void NotHostedUsesPageMessageBoxWithMappedButtons()
         {
             Assert.False(Page.Connect(null));
             ExternalHostApp app = Page.App;
@@ -226,7 +226,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void J06_FailoverRebuildsAuthenticatorAgainstNewTargetWithSameUser()
+        public void FailoverRebuildsAuthenticatorAgainstNewTargetWithSameUser()
         {
             Page.ConnectWithSession("admin", "secret");
             ExternalHostApp app = Page.App;
@@ -247,7 +247,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void J06_LastWorkingTargetCannotChangeWhenNotHosted()
+        public void LastWorkingTargetCannotChangeWhenNotHosted()
         {
             Assert.False(Page.Connect(null));
 
@@ -255,7 +255,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void J07_HostSessionGivesAuthenticatorOfThatUser()
+        public void HostSessionGivesAuthenticatorOfThatUser()
         {
             TestHost host = new TestHost(true);
             Assert.True(Page.Connect(host));
@@ -281,7 +281,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void J07_UnparsableCookieOrSaltGivesAnonymousAuthenticator()
+        public void UnparsableCookieOrSaltGivesAnonymousAuthenticator()
         {
             Assert.True(Page.Connect(new TestHost(true)));
             NIAuthenticator session = Page.LogIn("admin", "secret");
@@ -296,7 +296,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void J08_PermissionsComeFromTargetWithOldAndNewLists()
+        public void PermissionsComeFromTargetWithOldAndNewLists()
         {
             TestHost host = Page.ConnectWithSession("guest", "guest");
             MaxAuthenticator authenticator = Page.App.Authenticator;
@@ -318,7 +318,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void J08_TestReadDecidesReadPermissionUntilListNamesItAndSameListRaisesNoEvent()
+        public void TestReadDecidesReadPermissionUntilListNamesItAndSameListRaisesNoEvent()
         {
             MaxAuthenticator authenticator = Page.App.Authenticator;
             Assert.Throws<ArgumentNullException>(() => authenticator.HasPermission(null));
@@ -355,7 +355,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void J09_LoginAndLogoutReachSubscribersAndRunTestReadAgain()
+        public void LoginAndLogoutReachSubscribersAndRunTestReadAgain()
         {
             TestHost host = new TestHost(true);
             Assert.True(Page.Connect(host));
@@ -373,7 +373,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void J10_WebRequestCarriesSessionToTarget()
+        public void WebRequestCarriesSessionToTarget()
         {
             Page.ConnectWithSession("admin", "secret");
             MaxAuthenticator authenticator = Page.App.Authenticator;
@@ -384,7 +384,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void J10_WebRequestToAnotherServerOrPortThrows()
+        public void WebRequestToAnotherServerOrPortThrows()
         {
             MaxAuthenticator authenticator = Page.App.Authenticator;
             Uri otherPort = new UriBuilder(authenticator.HostUri) { Port = authenticator.HostUri.Port + 1, Path = "login" }.Uri;
@@ -395,7 +395,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void J11_EncryptKeyOpensEncryptsDecryptsAndCloses()
+        public void EncryptKeyOpensEncryptsDecryptsAndCloses()
         {
             Page.ConnectWithSession("admin", "secret");
             MaxAuthenticator authenticator = Page.App.Authenticator;
@@ -427,7 +427,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void J11_ForeignAsyncResultOrNoSessionKeyFails()
+        public void ForeignAsyncResultOrNoSessionKeyFails()
         {
             Assert.True(Page.Connect(new TestHost(true)));
             MaxAuthenticator authenticator = Page.App.Authenticator;
@@ -453,7 +453,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void J12_ProxiedRequestAsksHostAgainOnNewViewDataUntilXmlReply()
+        public void ProxiedRequestAsksHostAgainOnNewViewDataUntilXmlReply()
         {
             TestHost host = new TestHost(true);
             Assert.True(Page.Connect(host));
@@ -486,7 +486,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void J12_EmptyReplyEndsRequestWithErrorAndEncryptedRequestIsMarked()
+        public void EmptyReplyEndsRequestWithErrorAndEncryptedRequestIsMarked()
         {
             TestHost host = new TestHost(true);
             host.SetProperty("RunProxy", new Func<string, int, string>((postData, requestToken) => string.Empty));
